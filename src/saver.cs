@@ -1,0 +1,5 @@
+namespace FantasySaver {
+internal static class Program {
+    private static void Main(string[] args) { }
+}
+}
