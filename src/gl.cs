@@ -72,11 +72,7 @@ internal static class GL {
 
     public static void Load(Func<string, IntPtr> proc) {
         foreach (FieldInfo f in typeof(GL).GetFields())
-            if (typeof(Delegate).IsAssignableFrom(f.FieldType)) {
-                IntPtr p = proc(f.Name);
-                if (p == IntPtr.Zero) throw new Exception("OpenGL has no " + f.Name);
-                f.SetValue(null, Marshal.GetDelegateForFunctionPointer(p, f.FieldType));
-            }
+            if (typeof(Delegate).IsAssignableFrom(f.FieldType)) f.SetValue(null, Marshal.GetDelegateForFunctionPointer(proc(f.Name), f.FieldType));
     }
     // a whole array into the bound buffer
     public static void Buffer(uint target, Array d, uint usage) {
