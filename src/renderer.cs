@@ -60,7 +60,6 @@ internal class Renderer {
         GL.glBindFramebuffer(GL.FRAMEBUFFER, Fbo);
         GL.glViewport(0, 0, w, h);
         GL.glBindVertexArray(vao);
-        GL.glDisable(GL.DEPTH_TEST);
         Use(bg); F2("res", w, h); F2("off", 0, 0); F1("T", t); Palette(pal);
         GL.glDrawArrays(GL.TRIANGLES, 0, 3);
         Objects(t, pal);
