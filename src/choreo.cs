@@ -8,8 +8,8 @@ internal class Choreo {
 
     private const float TRANS = 4.5f;  // scene crossfade
     public  const float BAR = 2.4f;    // beat length
-    private const int ND1 = 5;
-    private const int ND2 = 4;
+    private const int HEROES = 5;    // lanes
+    private const int ORBITERS = 4;  // dance
     private const float CYC = 19f;
 
     public float Aspect;
@@ -189,9 +189,9 @@ internal class Choreo {
         int count = Math.Max(90, (int)Math.Round(170f / dens));
         Ensure(count);
         Pose[] p = toB ? b : a;
-        int[] hero = new int[5]; PickHeroes(Kind, 0, count, hero);
+        int[] hero = new int[HEROES]; PickHeroes(Kind, 0, count, hero);
 
-        for (int i = 0; i < 5; i++) {
+        for (int i = 0; i < HEROES; i++) {
             int d = hero[i];
             float s = HeroS(i, t);
             p[d].P = HeroPath(i, s, W);
@@ -202,17 +202,17 @@ internal class Choreo {
             p[d].Calm = 1f; p[d].A = f2;
         }
 
-        int nTrail = (int)((count - 5) * 0.7f);
+        int nTrail = (int)((count - HEROES) * 0.7f);
         int tk = 0;
         for (int i = 0; i < count; i++) {
             bool isHero = false;
-            for (int j = 0; j < 5; j++) if (hero[j] == i) isHero = true;
+            for (int j = 0; j < HEROES; j++) if (hero[j] == i) isHero = true;
             if (isHero) continue;
             int k = Kind[i];
             float v = Hash(i, 81), u = Hash(i, 82), w = Hash(i, 83);
             if (tk < nTrail) {
                 // trails follow behind their hero, circling its path.
-                int L = tk % 5, slot = tk / 5 + 1;
+                int L = tk % HEROES, slot = tk / HEROES + 1;
                 float sL = HeroS(L, t);
                 float w0 = Hash(L, 76) < 0.5f ? -1f : 1f;
                 float sT = sL - w0 * (0.13f + 0.05f * slot + 0.02f * v);
@@ -237,10 +237,10 @@ internal class Choreo {
                 // ambient stream: panels drift sideways across a far layer that widens
                 // with depth, wrapping around at its edges.
                 float z = -2.2f - 1.2f * v;
-                float hw = W * (3f - z) / 3f + 0.3f;
+                float hw = W * (CAM_D - z) / CAM_D + 0.3f;
                 float per = 2f * hw;
                 float x = Mod(u * per + t * (.03f + .05f * w), per) - hw;
-                float y = (2f * w - 1f) * (3f - z) / 3f * 0.95f + 0.1f * Sin(t * 0.3 + i);
+                float y = (2f * w - 1f) * (CAM_D - z) / CAM_D * 0.95f + 0.1f * Sin(t * 0.3 + i);
                 p[i].P = new V3(x, y, z);
                 p[i].R = Q.Axis(new V3(0, 1, 0), t * .3f + i) * Q.Axis(new V3(0, 0, 1), .3f * Sin(t * .4 + i));
                 p[i].S = 0.08f / dens * (0.8f + 0.4f * u);
@@ -279,8 +279,8 @@ internal class Choreo {
         p[0].Calm = 1f;
 
         // 4 orbiters
-        int[] orb = new int[4]; PickHeroes(Kind, 1, count, orb);
-        for (int o = 0; o < 4; o++) {
+        int[] orb = new int[ORBITERS]; PickHeroes(Kind, 1, count, orb);
+        for (int o = 0; o < ORBITERS; o++) {
             int i = orb[o];
             p[i].P = Orbit(o, t, W);
             V3 T; float f2;
@@ -291,7 +291,7 @@ internal class Choreo {
         for (int n = 0; n < trails; n++) {
             int i = 1 + n;
             bool isTetra = false;
-            for (int o = 0; o < 4; o++) if (orb[o] == i) isTetra = true;
+            for (int o = 0; o < ORBITERS; o++) if (orb[o] == i) isTetra = true;
             if (isTetra) continue;
             int k = Kind[i];
             {
