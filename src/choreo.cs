@@ -105,9 +105,9 @@ internal class Choreo {
     // --- sun shapes on the quilt: three columns, a lower block and striped rays.
     private static int SunCell(V3 g, float t) {
         float x = g.X, y = g.Y, ax = Math.Abs(x);
-        float[] moons = new float[] { -1.06f, 0f, 1.06f };
+        float[] columns = new float[] { -1.06f, 0f, 1.06f };
         for (int m = 0; m < 3; m++) {
-            float ccx = moons[m];
+            float ccx = columns[m];
             if (Math.Abs(x - ccx) < .15f) {
                 float ly = ccx == 0 ? 0.95f : 0.72f;
                 if (y < ly) {
@@ -195,11 +195,11 @@ internal class Choreo {
             int d = hero[i];
             float s = HeroS(i, t);
             p[d].P = HeroPath(i, s, W);
-            V3 T; float f2;
-            p[d].R = Fly(HeroPath(i, s - .004f, W), p[d].P, HeroPath(i, s + .004f, W), .004f, out T, out f2);
+            V3 T; float flap;
+            p[d].R = Fly(HeroPath(i, s - .004f, W), p[d].P, HeroPath(i, s + .004f, W), .004f, out T, out flap);
             p[d].S = .36f + .06f * Hash(i, 79);
             p[d].Glow = .4f + 1.0f * Beat(t);
-            p[d].Calm = 1f; p[d].A = f2;
+            p[d].Calm = 1f; p[d].A = flap;
         }
 
         int nTrail = (int)((count - HEROES) * 0.7f);
@@ -223,9 +223,9 @@ internal class Choreo {
                 float rad = .040f + .020f * slot * (0.7f + 0.6f * v);
                 p[i].P = q + (u2 * Cos(ak) + v2 * Sin(ak)) * rad;
                 if (k == 0) {
-                    V3 T; float f2;
-                    p[i].R = Fly(q - e2, q, q + e2, 0.004f, out T, out f2);
-                    p[i].A = f2;
+                    V3 T; float flap;
+                    p[i].R = Fly(q - e2, q, q + e2, 0.004f, out T, out flap);
+                    p[i].A = flap;
                 } else {
                     p[i].R = Q.Axis(new V3(v - .5f, u - .5f, w - .5f).Norm, t * (1 + 1.6f * u) + w * 6f);
                 }
@@ -283,16 +283,16 @@ internal class Choreo {
         for (int o = 0; o < ORBITERS; o++) {
             int i = orb[o];
             p[i].P = Orbit(o, t, W);
-            V3 T; float f2;
-            p[i].R = Fly(Orbit(o, t - .01f, W), p[i].P, Orbit(o, t + .01f, W), .01f, out T, out f2);
-            p[i].S = 0.27f; p[i].Glow = 0.4f + 1.0f * beat; p[i].Calm = 1f; p[i].A = f2;
+            V3 T; float flap;
+            p[i].R = Fly(Orbit(o, t - .01f, W), p[i].P, Orbit(o, t + .01f, W), .01f, out T, out flap);
+            p[i].S = 0.27f; p[i].Glow = 0.4f + 1.0f * beat; p[i].Calm = 1f; p[i].A = flap;
         }
 
         for (int n = 0; n < trails; n++) {
             int i = 1 + n;
-            bool isTetra = false;
-            for (int o = 0; o < ORBITERS; o++) if (orb[o] == i) isTetra = true;
-            if (isTetra) continue;
+            bool isOrbiter = false;
+            for (int o = 0; o < ORBITERS; o++) if (orb[o] == i) isOrbiter = true;
+            if (isOrbiter) continue;
             int k = Kind[i];
             {
                 // Each panel climbs a spiral whose radius grows with u, fading in at
@@ -305,9 +305,9 @@ internal class Choreo {
                 V3 tng = new V3(-Sin(sg), .15f, .8f * Cos(sg));
                 p[i].P = q;
                 if (Facing(k)) {
-                    V3 T; float f2;
-                    p[i].R = Fly(q - tng * 0.01f, q, q + tng * 0.01f, 0.01f, out T, out f2);
-                    p[i].A = f2;
+                    V3 T; float flap;
+                    p[i].R = Fly(q - tng * 0.01f, q, q + tng * 0.01f, 0.01f, out T, out flap);
+                    p[i].A = flap;
                 } else {
                     p[i].R = Q.Axis(new V3(0, 1, 0), sg + t * .6f) *
                              Q.Axis(new V3(0, 0, 1), .25f * Sin(t * .9 + i));
@@ -393,8 +393,8 @@ internal class Choreo {
         float m = Morph(ph);
         float radial = (float)Math.Sqrt(W * W + H * H);
 
-        Pose[] ti = new Pose[count];
-        Pose[] gl = new Pose[count];
+        Pose[] grid = new Pose[count];
+        Pose[] loop = new Pose[count];
 
         for (int i = 0; i < count; i++) {
             int cx = i % cols, cy = i / cols;
@@ -402,27 +402,27 @@ internal class Choreo {
                           (cy - (rows - 1) * 0.5f) * PITCH * dens, 0f);
             float rr = g.Len / radial;
             int sh = SunCell(g, t);
-            bool isS = sh > 0;
-            bool isStar = !isS && Hash(i, 61) > 0.86f;
+            bool isSun = sh > 0;
+            bool isStar = !isSun && Hash(i, 61) > 0.86f;
             float bt = Beat(t - g.Len * 0.6f);
             float nx = (g.X + W) / (2 * W);
-            float fit = Sin(nx * 6.0 - t * 1.0 + g.Y * 1.7);
-            float fitc = Cos(nx * 6.0 - t * 1.0 + g.Y * 1.7);
-            float hero = isStar ? (float)Math.Pow(0.5 + 0.5 * Math.Sin(t * 1.6 + Hash(i, 12) * 40), 4) : 0f;
+            float wave = Sin(nx * 6.0 - t * 1.0 + g.Y * 1.7);
+            float waveCos = Cos(nx * 6.0 - t * 1.0 + g.Y * 1.7);
+            float twinkle = isStar ? (float)Math.Pow(0.5 + 0.5 * Math.Sin(t * 1.6 + Hash(i, 12) * 40), 4) : 0f;
             int k = Kind[i];
             // shock ring from the beat
             float lift;
             Q ring = Shock(g, t, W, out lift);
 
             // --- grid pose: the quilt with its sun shapes and twinkling stars.
-            ti[i].P = g + new V3(0f, 0.02f * fit, (isS ? .12f : 0) + .08f * fit + .05f * bt + lift);
-            ti[i].R = ring * Q.Axis(new V3(0, 1, 0), -.30f * fitc + (Facing(k) ? .35f : 0))
+            grid[i].P = g + new V3(0f, 0.02f * wave, (isSun ? .12f : 0) + .08f * wave + .05f * bt + lift);
+            grid[i].R = ring * Q.Axis(new V3(0, 1, 0), -.30f * waveCos + (Facing(k) ? .35f : 0))
                            * Q.Axis(new V3(1, 0, 0), .1f * Sin(t * .5 + i));
-            ti[i].S = 0.105f / dens * (isS ? 1.04f + .08f * bt : 0.92f + .12f * hero);
-            ti[i].Glow = isS ? 0.45f + 0.50f * bt : 0.15f + 0.90f * hero;
-            ti[i].A = 1f;
+            grid[i].S = 0.105f / dens * (isSun ? 1.04f + .08f * bt : 0.92f + .12f * twinkle);
+            grid[i].Glow = isSun ? 0.45f + 0.50f * bt : 0.15f + 0.90f * twinkle;
+            grid[i].A = 1f;
             // shape code, kept in Tint and faded out by TintScale as the loop forms
-            ti[i].Tint = (isS ? (sh == 2 ? 2f : 1f) : (isStar ? 4f : 3f)) * 2f + .85f;
+            grid[i].Tint = (isSun ? (sh == 2 ? 2f : 1f) : (isStar ? 4f : 3f)) * 2f + .85f;
 
             // --- loop pose: panels strung on the loop, two of every three circling it.
             int ring3 = i % 3;
@@ -435,19 +435,19 @@ internal class Choreo {
                 float am = ph3 * 6 + t * 0.8f + ring3 * 3.14159f;
                 q += (n1 * Cos(am) + n2 * Sin(am)) * (0.18f - 0.15f * m);
             }
-            gl[i].P = new V3(q.X * 1.05f, q.Y, q.Z - 0.15f);
+            loop[i].P = new V3(q.X * 1.05f, q.Y, q.Z - 0.15f);
             if (Facing(k)) {
                 float roll = Math.Max(-.6f, Math.Min(.6f, (float)Math.Atan2(dt.Y, Math.Abs(dt.X))));
-                gl[i].R = Q.Axis(new V3(0, 0, 1), dt.X < 0 ? -roll : roll) * Q.Axis(new V3(0, 1, 0), dt.X < 0 ? 3.1415927f : 0);
+                loop[i].R = Q.Axis(new V3(0, 0, 1), dt.X < 0 ? -roll : roll) * Q.Axis(new V3(0, 1, 0), dt.X < 0 ? 3.1415927f : 0);
             } else {
-                gl[i].R = Q.Axis(new V3(0, 0, 1), -.2f * (float)Math.Atan2(dt.Y, dt.X) * (1 - m)) *
+                loop[i].R = Q.Axis(new V3(0, 0, 1), -.2f * (float)Math.Atan2(dt.Y, dt.X) * (1 - m)) *
                           Q.Axis(new V3(0, 1, 0), .4f * Sin(ph3 * 2 + t * .4)) *
                           Q.Axis(new V3(1, 0, 0), .15f * Sin(t * .5 + i));
             }
-            gl[i].S = (ring3 < 2 ? 0.12f : 0.105f) * (1f - 0.28f * m) / dens;
-            gl[i].Glow = 0.35f + 0.65f * (float)Math.Pow(0.5 + 0.5 * Math.Sin(ph3 * 4 - t * 1.6 + ring3), 4);
-            gl[i].A = 1f;
-            gl[i].Tint = 0f;
+            loop[i].S = (ring3 < 2 ? 0.12f : 0.105f) * (1f - 0.28f * m) / dens;
+            loop[i].Glow = 0.35f + 0.65f * (float)Math.Pow(0.5 + 0.5 * Math.Sin(ph3 * 4 - t * 1.6 + ring3), 4);
+            loop[i].A = 1f;
+            loop[i].Tint = 0f;
 
             // --- timeline: grid until 2.5, panels join the loop from the centre out,
             // and return to the grid from 13.5.
@@ -456,12 +456,12 @@ internal class Choreo {
             else if (ph < 13.5f) w = Smooth((ph - 2.5f - 1.4f * rr) / 1.6f);
             else w = 1f - Smooth((ph - 13.5f - 1.3f * Hash(i, 13)) / 1.7f);
 
-            p[i].P = V3.Lerp(ti[i].P, gl[i].P, w) + new V3(0, 0, 0.6f * (float)Math.Sin(Math.PI * w));
-            p[i].R = Q.Slerp(ti[i].R, gl[i].R, w);
-            p[i].S = ti[i].S + (gl[i].S - ti[i].S) * w;
-            p[i].Glow = ti[i].Glow + (gl[i].Glow - ti[i].Glow) * w;
+            p[i].P = V3.Lerp(grid[i].P, loop[i].P, w) + new V3(0, 0, 0.6f * (float)Math.Sin(Math.PI * w));
+            p[i].R = Q.Slerp(grid[i].R, loop[i].R, w);
+            p[i].S = grid[i].S + (loop[i].S - grid[i].S) * w;
+            p[i].Glow = grid[i].Glow + (loop[i].Glow - grid[i].Glow) * w;
             p[i].Calm = 0.5f;
-            p[i].Tint = TintScale(ti[i].Tint, 1f - w);
+            p[i].Tint = TintScale(grid[i].Tint, 1f - w);
         }
         return count;
     }
@@ -487,28 +487,28 @@ internal class Choreo {
         int currS;
         float local, blend;
         Timeline(time, out currS, out local, out blend);
-        float lt = (float)time;
-        int prevS = (currS + 1) % 3;
+        float t = (float)time;
+        int nextS = (currS + 1) % 3;
         // quilt time for the current and the incoming scene
         float t0 = currS == 2 ? local + TRANS : 0f;
-        float t1 = prevS == 2 ? Math.Max(0f, local - (sceneLen - TRANS)) : 0f;
-        int cCurr = Scene(currS, false, lt, t0);
+        float t1 = nextS == 2 ? Math.Max(0f, local - (sceneLen - TRANS)) : 0f;
+        int cCurr = Scene(currS, false, t, t0);
         float o0 = currS == 2 ? SwoopAmount(t0) : .55f;
-        float o1 = prevS == 2 ? SwoopAmount(t1) : .55f;
+        float o1 = nextS == 2 ? SwoopAmount(t1) : .55f;
         swoop = o0 + (o1 - o0) * blend;
         if (blend <= 0f) {
-            Finish(cCurr, lt);
+            Finish(cCurr, t);
             outp = a;
             return cCurr;
         }
-        int cPrev = Scene(prevS, true, lt, t1);
-        int n = Math.Max(cCurr, cPrev);
+        int cNext = Scene(nextS, true, t, t1);
+        int n = Math.Max(cCurr, cNext);
         Ensure(n);
         for (int i = 0; i < n; i++) {
             Pose c = i < cCurr ? a[i] : b[i];
-            Pose q = i < cPrev ? b[i] : a[i];
+            Pose q = i < cNext ? b[i] : a[i];
             float sc = i < cCurr ? c.S : 0f;
-            float sp = i < cPrev ? q.S : 0f;
+            float sp = i < cNext ? q.S : 0f;
             float w = Smooth((blend - .35f * Hash(i, 17)) / .65f);
             float lift = Sin(Math.PI * w);
             a[i].P = V3.Lerp(c.P, q.P, w) + new V3(0, .16f * lift * lift, .5f * lift);
@@ -518,10 +518,10 @@ internal class Choreo {
             a[i].Calm = c.Calm + (q.Calm - c.Calm) * w;
             a[i].A = c.A + (q.A - c.A) * w;
             float tc = i < cCurr ? c.Tint : 0f;  // shape codes fade out, then in
-            float tp = i < cPrev ? q.Tint : 0f;
+            float tp = i < cNext ? q.Tint : 0f;
             a[i].Tint = w < 0.5f ? TintScale(tc, 1f - 2f * w) : TintScale(tp, 2f * w - 1f);
         }
-        Finish(n, lt);
+        Finish(n, t);
         outp = a;
         return n;
     }
