@@ -65,11 +65,10 @@ internal class Choreo {
     }
 
     public void Timeline(double t, out int scene, out float local, out float blend) {
-        float len = sceneLen;
-        double q = t / len;
+        double q = t / sceneLen;
         scene = (int)Math.Floor(q) % 3;
-        local = (float)(t - Math.Floor(q) * len);
-        blend = local > len - TRANS ? Smooth((local - (len - TRANS)) / TRANS) : 0f;
+        local = (float)(t - Math.Floor(q) * sceneLen);
+        blend = local > sceneLen - TRANS ? Smooth((local - (sceneLen - TRANS)) / TRANS) : 0f;
     }
 
     // Scene light + background tint.
@@ -378,7 +377,6 @@ internal class Choreo {
 
     private int SceneQuilt(bool toB, float t, float lt) {
         float W = Aspect, H = 1.0f;
-        float dens = this.dens;
         const float PITCH = 0.235f;
         int cols = (int)Math.Ceiling(2f * W / (PITCH * dens));
         int rows = (int)Math.Ceiling(2f * H / (PITCH * dens));
