@@ -300,7 +300,7 @@ internal class Choreo {
                 float sg = u * 2.5f * 6.2831855f + t * .65f + Hash(i, 3) * .4f;
                 float rad = (.42f + 1.05f * (float)Math.Pow(u, 1.2))
                             * Math.Min(1.25f, W / 1.3f) * (1f + 0.2f * Beat(t - 0.6f * u));
-                V3 q = new V3(rad * Cos(sg), -1f + BAR * u, .8f * rad * Sin(sg) - .2f);
+                V3 q = new V3(rad * Cos(sg), -1f + 2.4f * u, .8f * rad * Sin(sg) - .2f);
                 V3 tng = new V3(-Sin(sg), .15f, .8f * Cos(sg));
                 p[i].P = q;
                 if (Facing(k)) {
